@@ -1,0 +1,67 @@
+using System;
+using System.Text;
+using System.Runtime.CompilerServices;
+using Resources;
+
+namespace Collections.KeyValue {
+    class KeyValueException : System.ApplicationException {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SetPair(string key, string value) {
+            // Replaces any earlier pairs with a single one-row table, so currentIndex 0 is the
+            // only valid row.
+            pairs = new string[,] {
+                { key, value }
+            };
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string FormatPairs(string[,] source) {
+            // Returns null rather than an empty string when there is no array or it has no
+            // elements.
+            if (source == null || source.Length == 0) {
+                return null;
+            }
+
+            // The first pair seeds the builder so the pair separator goes only between pairs,
+            // never before the first or after the last.
+            StringBuilder builder = new StringBuilder(source[0, 0] + StringDecoder.Decode(6634) + source[0, 1]);
+            for (int i = 1; i < source.GetLength(0); i++) {
+                builder.Append(StringDecoder.Decode(5088) + source[i, 0] + StringDecoder.Decode(6634) + source[i, 1]);
+            }
+
+            return builder.ToString();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string CurrentValue() {
+            if (pairs != null && pairs.Length != 0) {
+                // Throws if currentIndex lies outside the rows of pairs.
+                return pairs[currentIndex, 1];
+            }
+
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string CurrentKey() {
+            if (pairs != null && pairs.Length != 0) {
+                return pairs[currentIndex, 0];
+            }
+
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string Tag() { return tag; }
+
+        /// <summary>
+        /// Returns the stored array itself, so callers can change its contents.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string[,] Pairs() { return pairs; }
+
+        private int currentIndex;
+        private string tag;
+        private string[,] pairs;
+    }
+}

@@ -1,0 +1,276 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace JsonLite
+{
+	[DefaultMember("Item")]
+	class JsonObject
+	{
+		Dictionary<string, object> values;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static JsonObject Parse(String c)
+		{
+			Dictionary<String, Object> o;
+            if (TryParseObject(c, out o))
+				return new JsonObject(o);
+			return null;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public object GetValue(params string[] key)
+		{
+			// With several keys, every key but the last must name a nested object; a missing one
+			// throws instead of returning null.
+			if (key.Length > 1)
+                return ((JsonObject)values[key[0]]).GetValueAt( 1, key);
+			if(!values.ContainsKey(key[0]))
+				return null;
+			return values[key[0]];
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public String GetString(params string[] key)
+		{
+			Object o = GetValue(key);
+			// A missing key gives null here and false in GetBool rather than an error.
+			if (o == null)
+				return null;
+			if(typeof(String).Equals(o.GetType()))
+				return (String)o;
+			throw new Exception(Resources.StringDecoder.MeUdZeue46(20124)+ o.GetType());
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool GetBool(params string[] key)
+		{
+			Object o = GetValue(key);
+			if (o == null)
+				return false;
+			if (typeof(Boolean).Equals(o.GetType()))
+				return (Boolean)o;
+			throw new Exception(Resources.StringDecoder.MeUdZeue46(20124) + o.GetType());
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetStringByPath(String c) { return GetString(c.Split('.')); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool HasPath(params string[] key)
+		{
+			return GetValue(key) != null;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsOfType(Type c, params string[] key)
+		{
+			Object o = GetValue(key);
+			return o != null && c.Equals(o.GetType());
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override string ToString()
+		{
+			StringBuilder sb = new StringBuilder(Resources.StringDecoder.MeUdZeue46(20210));
+			foreach (KeyValuePair<string, object> kvp in values)
+			{
+				sb.Append(kvp.Key);
+				sb.Append(Resources.StringDecoder.MeUdZeue46(20218));
+				sb.Append(FormatValue(kvp.Value));
+				sb.Append(Resources.StringDecoder.MeUdZeue46(132));
+			}
+			sb.Append(Resources.StringDecoder.MeUdZeue46(6482));
+			return sb.ToString();
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string FormatValue(Object c)
+		{
+			if (c == null)
+				return Resources.StringDecoder.MeUdZeue46(20228);
+			if (c.GetType() == typeof(String) || c.GetType() == typeof(JsonObject) || c.GetType() == typeof(Boolean))
+				return c.ToString();
+			if (c.GetType() == typeof(Object[]))
+			{
+				StringBuilder sb = new StringBuilder(Resources.StringDecoder.MeUdZeue46(9044));
+				for (int i = 0; i < ((Object[])c).Length; ++i)
+					sb.Append(FormatValue(((Object[])c)[i])).Append(',');
+				// Removes the comma appended after the last element.
+				--sb.Length;
+				return sb.Append(']').ToString();
+			}
+			return Resources.StringDecoder.MeUdZeue46(20240);
+		}
+
+        /// <summary>
+        /// Scans with a small state machine: 0 waits for '{', 1 waits for a key's opening quote, 2
+        /// reads the key, 3 waits for ':', 4 reads the value, 5 is inside a quoted value.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool TryParseObject(String c, out Dictionary<String, Object> o)
+		{
+			if (String.IsNullOrEmpty(c))
+			{
+				o = null;
+				return false;
+			}
+			o = new Dictionary<String, Object>();
+			// i marks where the current key or value starts, s is the state and n is the bracket
+			// depth inside the current value.
+			int i = 0, s = 0, n = 0;
+			String k = "";
+			for (int j = 0; j < c.Length; ++j)
+			{
+				switch (s)
+				{
+					case 0:
+						if (c[j] == '{')
+							s = 1;
+						continue;
+					case 1:
+						if (c[j] == '"')
+						{
+							i = j + 1;
+							s = 2;
+						}
+						continue;
+					case 2:
+						if (c[j] == '"')
+						{
+							k = c.Substring(i, j - i);
+							s = 3;
+						}
+						continue;
+					case 3:
+						if (c[j] == ':')
+						{
+							i = j + 1;
+							s = 4;
+						}
+						continue;
+					case 4:
+						// Commas and closing braces end a value only at depth zero, so nested
+						// arrays and objects stay in one piece.
+						switch (c[j])
+						{
+							// Quoted text moves to state 5, so brackets, commas and braces inside
+							// it are not counted.
+							case '"':
+								s = 5;
+								continue;
+							case '[':
+							case '{':
+								++n;
+								continue;
+							case '}':
+								if (n == 0)
+								{
+									// A closing brace at depth zero ends the whole object; this is
+									// the only path that returns true.
+									o[k] = ParseValue(c.Substring(i, j - i).Trim());
+									return true;
+								}
+								--n;
+								continue;
+							case ']':
+								--n;
+								continue;
+							case ',':
+								if (n == 0)
+								{
+									// The indexer is used, so a repeated key keeps its last value.
+									o[k] = ParseValue(c.Substring(i, j - i).Trim());
+									s = 1;
+								}
+								continue;
+							default:
+								continue;
+						}
+					case 5:
+						if (c[j] == '"')
+							s = 4;
+						continue;
+				}
+			}
+			// Text with no closing brace at depth zero is rejected.
+			return false;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static object ParseValue(String c)
+		{
+			if (String.IsNullOrEmpty(c))
+				return null;
+			switch (c[0])
+			{
+				case '[':
+					{
+						List<object> l = new List<object>();
+						// t is the nesting depth and k is where the current element starts;
+						// elements split only on commas at depth zero.
+						int t = 0, k = 1;
+						for (int i = 1; i < c.Length; ++i)
+						{
+							switch (c[i])
+							{
+								case '[':
+								case '{':
+									++t;
+									continue;
+								case '}':
+									--t;
+									continue;
+								case ']':
+									if (t == 0)
+									{
+										l.Add(ParseValue(c.Substring(k, i - k).TrimStart()));
+										return l.ToArray();
+									}
+									--t;
+									continue;
+								case ',':
+									if (t == 0)
+									{
+										l.Add(ParseValue(c.Substring(k, i - k).TrimStart()));
+										k = i + 1;
+									}
+									continue;
+							}
+						}
+						return null;
+					}
+				case '"':
+					// Drops the first and last character, so "ab" in quotes gives ab.
+					return c.Substring(1, c.Length - 2);
+				case '{':
+					return Parse(c);
+			}
+			if (c.Equals(Resources.StringDecoder.MeUdZeue46(8226)))
+				return true;
+			if (c.Equals(Resources.StringDecoder.MeUdZeue46(8238)))
+				return false;
+			// Anything not matched, such as a number, is kept as its raw text.
+			return c;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private JsonObject(Dictionary<string, object> c)
+		{
+			values = c;
+		}
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private object GetValueAt(int c,params String[] key)
+		{
+			// c is the index of the key used at this level.
+			if (key.Length > c + 1)
+                return ((JsonObject)values[key[c]]).GetValueAt(c + 1, key);
+			if (!values.ContainsKey(key[c]))
+				return null;
+			return values[key[c]];
+		}
+	}
+}
