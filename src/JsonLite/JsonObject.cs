@@ -44,6 +44,16 @@ namespace JsonLite
 			throw new Exception(Resources.StringDecoder.MeUdZeue46(20124)+ o.GetType());
 		}
 
+        /// <summary>
+        /// The value under key as text, whatever its type; null when the key is missing.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public String GetText(string key)
+		{
+			Object o = GetValue(key);
+			return o == null ? null : FormatValue(o);
+		}
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetBool(params string[] key)
 		{

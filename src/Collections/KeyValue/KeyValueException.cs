@@ -5,6 +5,21 @@ using Resources;
 
 namespace Collections.KeyValue {
     class KeyValueException : System.ApplicationException {
+        /// <summary>
+        /// One pair of code and text; the message is the formatted pair.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public KeyValueException(string key, string value)
+            : base(FormatPairs(new string[,] { { key, value } })) {
+            SetPair(key, value);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public KeyValueException(string key, string value, string tag)
+            : this(key, value) {
+            this.tag = tag;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetPair(string key, string value) {
             // Replaces any earlier pairs with a single one-row table, so currentIndex 0 is the

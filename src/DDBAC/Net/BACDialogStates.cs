@@ -1,0 +1,8 @@
+namespace DDBAC.Net
+{
+	public enum BACDialogStates
+	{
+		NotConnected,
+		Connected
+	}
+}

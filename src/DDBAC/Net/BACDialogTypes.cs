@@ -1,0 +1,9 @@
+namespace DDBAC.Net
+{
+	public enum BACDialogTypes
+	{
+		NewClosed,
+		Anonymous,
+		AnonymousClosed
+	}
+}

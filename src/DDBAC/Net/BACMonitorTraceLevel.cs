@@ -1,0 +1,8 @@
+namespace DDBAC.Net
+{
+	public enum BACMonitorTraceLevel
+	{
+		Transfer,
+		Error
+	}
+}

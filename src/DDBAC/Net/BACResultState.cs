@@ -1,0 +1,7 @@
+namespace DDBAC.Net
+{
+	public enum BACResultState
+	{
+		W2Checks
+	}
+}

@@ -1,0 +1,7 @@
+namespace DDBAC.Net
+{
+	public enum BACSignerRole
+	{
+		Issuer
+	}
+}

@@ -1,0 +1,7 @@
+namespace DDBAC.Net
+{
+	public class BACSyntaxElement
+	{
+		public string Name { get; set; }
+	}
+}

@@ -1,0 +1,14 @@
+namespace DDBAC.Net
+{
+	public class BACTanMedium
+	{
+		private string mName;
+
+		internal BACTanMedium(string name)
+		{
+			mName = name;
+		}
+
+		public string TANMediumBezeichnung => mName;
+	}
+}

@@ -1,0 +1,6 @@
+namespace DDBAC.Net
+{
+	public interface IBACTransport
+	{
+	}
+}

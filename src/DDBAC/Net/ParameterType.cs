@@ -1,0 +1,8 @@
+namespace DDBAC.Net
+{
+	public enum ParameterType
+	{
+		Number,
+		String
+	}
+}
