@@ -162,7 +162,7 @@ namespace DDBAC.Web.Scraper
 			try {
 				BACSegments bpdSegments = new BACSegments ();
 				RetrieveBPDs (ref bpdSegments);
-				bool useHKTAN = bpdSegments.FindSegmentType("HITANS", 6) >= 0;
+				bool useHKTAN = ApplyBankData(bpdSegments);
 
 				if (!HasNoSecurity ())
 					hkidn = message.AddTransaction (AssembleHKIDN (this.contact));

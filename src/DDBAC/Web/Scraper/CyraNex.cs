@@ -175,8 +175,8 @@ namespace DDBAC.Web.Scraper
 
 				// Block based HIUPD
 				BACSegment hiupd = new BACSegment("HIUPD", 6);
-				hiupd["KTV", "KIK-Cp"] = hkkar["KTV", "KIK-Cp"];
-				hiupd["KTV", "KIK-Land"] = hkkar["KTV", "KIK-Land"];
+				hiupd["AccountIdentification", "AccountNumber"] = hkkar["KTV", "KIK-Cp"];
+				hiupd["AccountIdentification", "BankCode"] = hkkar["KTV", "KIK-Land"];
 				hiupd["KTV", "KIK-Waehrg"] = "EUR";
 				hiupd["7", 1] = hkkar["7", 1];
 				decimal? amount = Utilities.ParseDecimal(c.GetText("KONTOSTAND").ToString());
@@ -241,7 +241,7 @@ namespace DDBAC.Web.Scraper
 					// process transactions
 					int tr = 0;
 
-					foreach (JsonObject month in (object[])response_jso.GetValue(new string[] { "STATUS", "items" }))
+					foreach (JsonObject month in (object[])response_jso.GetValue(new string[] { "items" }))
 					{
 						string ccy = month.GetText("WAEHRUNG");
 
@@ -550,7 +550,7 @@ namespace DDBAC.Web.Scraper
 		{
 			// Only STATUS equal to "C001" counts as an error. When it does, each MESSAGE entry's T
 			// text is joined without separators and thrown. Any other status returns true.
-			if (r.GetString(new string[] { "STATUS" }) == "C001")
+			if (r.GetValue(new string[] { "STATUS" }) as string == "C001")
 			{
 				if (r.HasPath(new string[] { "MESSAGE" }))
 				{
