@@ -24,9 +24,9 @@ namespace JsonLite
         public object GetValue(params string[] key)
 		{
 			// With several keys, every key but the last must name a nested object; a missing one
-			// throws instead of returning null.
+			// gives null.
 			if (key.Length > 1)
-                return ((JsonObject)values[key[0]]).GetValueAt( 1, key);
+                return values.ContainsKey(key[0]) ? ((JsonObject)values[key[0]]).GetValueAt( 1, key) : null;
 			if(!values.ContainsKey(key[0]))
 				return null;
 			return values[key[0]];
@@ -108,8 +108,9 @@ namespace JsonLite
 				StringBuilder sb = new StringBuilder(Resources.StringDecoder.MeUdZeue46(9044));
 				for (int i = 0; i < ((Object[])c).Length; ++i)
 					sb.Append(FormatValue(((Object[])c)[i])).Append(',');
-				// Removes the comma appended after the last element.
-				--sb.Length;
+				// Removes the comma appended after the last element; an empty array has none.
+				if (((Object[])c).Length > 0)
+					--sb.Length;
 				return sb.Append(']').ToString();
 			}
 			return Resources.StringDecoder.MeUdZeue46(20240);
@@ -146,6 +147,9 @@ namespace JsonLite
 							i = j + 1;
 							s = 2;
 						}
+						// A closing brace before any key ends an empty object.
+						else if (c[j] == '}')
+							return true;
 						continue;
 					case 2:
 						if (c[j] == '"')
@@ -178,8 +182,7 @@ namespace JsonLite
 							case '}':
 								if (n == 0)
 								{
-									// A closing brace at depth zero ends the whole object; this is
-									// the only path that returns true.
+									// A closing brace at depth zero ends the whole object.
 									o[k] = ParseValue(c.Substring(i, j - i).Trim());
 									return true;
 								}
@@ -200,7 +203,11 @@ namespace JsonLite
 								continue;
 						}
 					case 5:
-						if (c[j] == '"')
+						// A backslash escapes the next character, so an escaped quote does not
+						// end the text.
+						if (c[j] == '\\')
+							++j;
+						else if (c[j] == '"')
 							s = 4;
 						continue;
 				}
@@ -220,12 +227,17 @@ namespace JsonLite
 					{
 						List<object> l = new List<object>();
 						// t is the nesting depth and k is where the current element starts;
-						// elements split only on commas at depth zero.
+						// elements split only on commas at depth zero and outside quoted text.
 						int t = 0, k = 1;
 						for (int i = 1; i < c.Length; ++i)
 						{
 							switch (c[i])
 							{
+								case '"':
+									for (++i; i < c.Length && c[i] != '"'; ++i)
+										if (c[i] == '\\')
+											++i;
+									continue;
 								case '[':
 								case '{':
 									++t;
@@ -236,7 +248,9 @@ namespace JsonLite
 								case ']':
 									if (t == 0)
 									{
-										l.Add(ParseValue(c.Substring(k, i - k).TrimStart()));
+										// An empty array has no element.
+										if (l.Count > 0 || c.Substring(k, i - k).Trim().Length > 0)
+											l.Add(ParseValue(c.Substring(k, i - k).Trim()));
 										return l.ToArray();
 									}
 									--t;
@@ -244,7 +258,7 @@ namespace JsonLite
 								case ',':
 									if (t == 0)
 									{
-										l.Add(ParseValue(c.Substring(k, i - k).TrimStart()));
+										l.Add(ParseValue(c.Substring(k, i - k).Trim()));
 										k = i + 1;
 									}
 									continue;
@@ -277,7 +291,7 @@ namespace JsonLite
 		{
 			// c is the index of the key used at this level.
 			if (key.Length > c + 1)
-                return ((JsonObject)values[key[c]]).GetValueAt(c + 1, key);
+                return values.ContainsKey(key[c]) ? ((JsonObject)values[key[c]]).GetValueAt(c + 1, key) : null;
 			if (!values.ContainsKey(key[c]))
 				return null;
 			return values[key[c]];

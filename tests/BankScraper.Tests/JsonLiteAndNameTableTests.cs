@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using App.XmlNames;
 using JsonLite;
 using Xunit;
@@ -14,12 +13,24 @@ namespace BankScraper.Tests
 
 			Assert.Equal("x", json.GetString("a", "b", "c"));
 			Assert.Null(json.GetString("a", "b", "missing"));
-			Assert.Throws<KeyNotFoundException>(delegate { json.GetValue("missing", "c"); });
+			Assert.False(json.HasPath("missing", "c"));
 			Assert.Equal("2", json.GetText("k"));
-			Assert.Equal(new object[] { null }, json.GetValue("e"));
+			Assert.Empty((object[]) json.GetValue("e"));
 			Assert.Equal("p,}q", json.GetText("q"));
 			Assert.Equal("z", json.GetText("n"));
 			Assert.Null(JsonObject.Parse("{\"a\":\"b\""));
+		}
+
+		[Fact]
+		public void JsonObjectReadsPrettyArraysEscapedQuotesAndEmptyObjects()
+		{
+			JsonObject json = JsonObject.Parse("{\"l\":[ \"a,]b\" ,\n 12 \n ],\"s\":\"x\\\",}y\",\"o\":{},\"n\":\"z\"}");
+
+			Assert.Equal(new object[] { "a,]b", "12" }, json.GetValue("l"));
+			Assert.EndsWith(",}y", json.GetText("s"));
+			Assert.True(json.IsOfType(typeof(JsonObject), "o"));
+			Assert.Equal("z", json.GetText("n"));
+			Assert.NotNull(JsonObject.Parse(" { } "));
 		}
 
 		[Fact]
