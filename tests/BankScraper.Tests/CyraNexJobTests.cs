@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using DDBAC.Net;
 using DDBAC.Web.Scraper;
 using Xunit;
@@ -95,6 +96,38 @@ namespace BankScraper.Tests
 			Assert.Equal("20261130", hiums["Buchung:3", "Valuta"].ToString());
 			Assert.Equal("C", hiums["Buchung:1", "D/C"]);
 			Assert.Equal("20261201", hiums["HIS", "Datum"].ToString());
+		}
+
+		[Fact]
+		public void AccountWithoutBookingsHasEmptyLists()
+		{
+			BACContact contact;
+			BACMessage answer;
+			CyraNex scraper = Connect("24681357", out contact, out answer, "4711000456");
+			string account = "DE95500309003000123458";
+
+			BACSegment hiums = Single(scraper.Execute(Order("DKBUM", account)), "HIUMS");
+			Assert.Equal(0m, hiums["Statusrelevant", "Betrag"]);
+			Assert.False(hiums.Exists("Buchung:1", "Betrag"));
+			Assert.Equal("", Single(scraper.Execute(Order("DKBKU", account)), "HIKAZ")["NachrichtTeil1", "NachrichtPart:1"]);
+			Assert.Equal("", Single(scraper.Execute(Order("DKBKD", account)), "HIKAZ")["NachrichtPart:1", 1]);
+		}
+
+		[Fact]
+		public void OrdersFetchTheContractsWhenNoneAreCached()
+		{
+			BACContact contact;
+			BACMessage answer;
+			CyraNex scraper = Connect(Pin, out contact, out answer);
+			FieldInfo cache = typeof(CyraNex).GetField("response_jso_accounts", BindingFlags.NonPublic | BindingFlags.Instance);
+
+			foreach (string type in new string[] { "DKBUM", "DKBKU", "DKBKD" })
+			{
+				cache.SetValue(scraper, null);
+				BACMessage result = scraper.Execute(Order(type, Festgeld));
+				Assert.Equal("0010", result.Acknowledgement["Response1", "Code"]);
+				Assert.Single(Responses(result));
+			}
 		}
 
 		[Fact]

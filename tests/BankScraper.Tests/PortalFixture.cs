@@ -56,10 +56,10 @@ namespace BankScraper.Tests
 		/// <summary>
 		/// Connects a new CyraNex the way the example does and registers the HKKAR accounts.
 		/// </summary>
-		public static CyraNex Connect(string pin, out BACContact contact, out BACMessage answer)
+		public static CyraNex Connect(string pin, out BACContact contact, out BACMessage answer, string userId = UserId)
 		{
 			contact = new BACContact();
-			contact.UserID = UserId;
+			contact.UserID = userId;
 			contact.BankCode = BankCode;
 			CyraNex scraper = new CyraNex();
 			answer = scraper.Connect(contact, new PinSecurity(pin));

@@ -29,6 +29,40 @@ namespace BankScraper.Tests
 			{
 				FillStatement(lines, statement, startDate, endDate);
 			}
+
+			public bool Equal(BACSegment first, BACSegment second, object[,] comparisonList)
+			{
+				return EqualsSegment(first, second, comparisonList);
+			}
+		}
+
+		/// <summary>
+		/// Asks for a TAN on DKBUM without a dialog; the bank refuses the TAN.
+		/// </summary>
+		private class TanScraper : RuleScraper
+		{
+			public TanScraper(BACContact dialogContact) : base(dialogContact)
+			{
+			}
+
+			protected override void ExecuteDKBUM(BACSegment bpdSegment, BACAccount executingAccount, BACTransaction transaction)
+			{
+				RequestSecureAnswer(transaction, "Bitte TAN eingeben", "4711", (BACPhotoTan) null, (string) null);
+			}
+
+			public override BACMessage FinishTwoStepTransactionImpl(BACMessage aMessage, BACSecureString sTan)
+			{
+				throw new KeyValueException("9941", "TAN ungültig");
+			}
+		}
+
+		private class TanProvider : BACDialogDataProvider
+		{
+			public override BACDialogResults QueryTAN(IntPtr owner, BACContact contact, BACChallengeResponseData responseData, BACTwoStepProcedure procedure, BACSegment order)
+			{
+				contact.SetTan(new BACSecureString("123456"));
+				return BACDialogResults.Ok;
+			}
 		}
 
 		private static string Refusal(BACWebScraper scraper, BACSegment order, BACSegment bpd)
@@ -132,6 +166,46 @@ namespace BankScraper.Tests
 			Assert.Equal("Invalid HKIBN.", Refusal(scraper, hkeka, hieka));
 			hkeka["IBAN", 1] = Tagesgeld;
 			scraper.VerifyOrderParameters(hkeka, hieka);
+		}
+
+		[Fact]
+		public void RefusedTanFailsTheOrder()
+		{
+			BACContact contact = new BACContact();
+			contact.BankCode = BankCode;
+			contact.BankData.Add(new BACSegment("DIBUMS", 1));
+			BACSegment upd = new BACSegment("HKKAR", 6);
+			upd["KTV", "KIK-Cp"] = Tagesgeld;
+			upd["KTV", "KIK-Land"] = BankCode;
+			contact.Accounts.Add(new BACAccount(contact, upd));
+			BACDialogDataProvider provider = BACBanking.DialogDataProvider;
+			BACBanking.DialogDataProvider = new TanProvider();
+			try
+			{
+				BACMessage answer = new TanScraper(contact).Execute(Order("DKBUM", Tagesgeld));
+
+				Assert.Equal("9999", answer.Acknowledgement["Response1", "Code"]);
+				Assert.Equal("9941", answer.Transactions[0].Acknowledgement["Response1", "Code"]);
+			}
+			finally
+			{
+				BACBanking.DialogDataProvider = provider;
+			}
+		}
+
+		[Fact]
+		public void SegmentsDifferWhenOnlyOneHasAValue()
+		{
+			RuleScraper scraper = new RuleScraper(null);
+			BACSegment first = new BACSegment("HIUMS", 2);
+			BACSegment second = new BACSegment("HIUMS", 2);
+			object[,] amount = { { "Buchung:1", "Betrag" } };
+			second["Buchung:1", "Betrag"] = 10m;
+
+			Assert.False(scraper.Equal(first, second, amount));
+			Assert.False(scraper.Equal(second, first, amount));
+			first["Buchung:1", "Betrag"] = 10m;
+			Assert.True(scraper.Equal(first, second, amount));
 		}
 
 		[Fact]

@@ -155,6 +155,8 @@ namespace DDBAC.Web.Scraper
 		{
 			this.contact = aContact;
 			this.security = aSecurity;
+			// Balances that ProcessHKVVB stored for an earlier dialog are dropped.
+			this.bpdSegments.Clear ();
 			BACMessage message = new BACMessage ();
 			BACTransaction hkidn = null;
 			BACTransaction hkvvb = null;
@@ -514,7 +516,8 @@ namespace DDBAC.Web.Scraper
 				// the TAN to this request.
 				transaction.OrderSegment["SegAction", 1] = reference;
 				message.AddTransaction(transaction.OrderSegment).ResponseSegments.Add(hkTan);
-				FinishTwoStepTransaction(message, userTan);
+				// A failed submission throws, so the order's own error path acknowledges it.
+				FinishTwoStepTransactionImpl(message, userTan);
 				transaction.Acknowledgement = Acknowledgement("RMS", "0020", "Nachricht erhalten");
 			}
 			else
@@ -1423,7 +1426,7 @@ namespace DDBAC.Web.Scraper
 				if (bpdSegments.Count == 0) 
 				{
 					// retrieve from embedded resource.
-					Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(scraperType.FullName + ".BPD.txt");
+					using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(scraperType.FullName + ".BPD.txt");
 					if (stream == null)
 						throw new IOException ("Unable to load resource.");
 					
@@ -1504,7 +1507,8 @@ namespace DDBAC.Web.Scraper
 		/// <summary>
 		/// comparisonList rows are {group, element}, and the runtime type of the first segment's
 		/// value picks the comparison. If both values are null, the element must exist, otherwise
-		/// ArgumentException. Types other than string, decimal, DateTime, bool and int also throw.
+		/// ArgumentException; if only one is null, the segments differ. Types other than string,
+		/// decimal, DateTime, bool and int also throw.
 		/// </summary>
 		protected bool EqualsSegment(BACSegment segment1, BACSegment segment2, object[,] comparisonList) 
 		{
@@ -1520,6 +1524,10 @@ namespace DDBAC.Web.Scraper
 						throw new ArgumentException ();
 					}
 				} 
+				else if (data1 == null || data2 == null) 
+				{
+					return false;
+				}
 				else if (data1 is string) 
 				{
 					if ((string) data1 != (string) data2) 

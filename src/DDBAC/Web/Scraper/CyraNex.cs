@@ -199,7 +199,7 @@ namespace DDBAC.Web.Scraper
 			if (response_jso_accounts == null)
 			{
 				JsonObject contract_objects = RequestJson(null, null, "https://www.garbevo.de/portal/unser-online-banking/onlinesparen/meine_anlagen/inline_content_konto.jsp", "GET", @"https://www.garbevo.de/portal/unser-online-banking/onlinesparen/index_onlinesparen.jsp");
-				response_jso_accounts = (object[])contract_objects.GetValue(new string[] { "items" });
+				response_jso_accounts = (object[])contract_objects.GetValue(new string[] { "STATUS", "items" });
 			}
 
 			BACSegment unit = new BACSegment("HIUMS", 2);
@@ -298,7 +298,7 @@ namespace DDBAC.Web.Scraper
 			if (response_jso_accounts == null)
 			{
 				JsonObject response_jso = RequestJson(null, null, "https://www.garbevo.de/portal/unser-online-banking/onlinesparen/meine_anlagen/inline_content_konto.jsp", "GET", @"https://www.garbevo.de/portal/unser-online-banking/onlinesparen/index_onlinesparen.jsp");
-				response_jso_accounts = (object[])response_jso.GetValue(new string[] { "items" });
+				response_jso_accounts = (object[])response_jso.GetValue(new string[] { "STATUS", "items" });
 			}
 
 			BACSegment unit = new BACSegment("HIKAZ", 3);
@@ -321,9 +321,10 @@ namespace DDBAC.Web.Scraper
 					foreach (string s in (object[])response_jso.GetValue(new string[] { "STATUS", "items", "items" }))
 						parsed_logtext.Append(s).Append(',');
 
-					// The loop leaves one trailing comma, which this removes. With no items,
-					// Length would become -1 and throw.
-					parsed_logtext.Length = parsed_logtext.Length - 1;
+					// The loop leaves one trailing comma, which this removes; with no items there is
+					// none.
+					if (parsed_logtext.Length > 0)
+						parsed_logtext.Length = parsed_logtext.Length - 1;
 
 					unit["NachrichtTeil" + response_context, "6"] = contract_key_selector((JsonObject)response_jso.GetValue(new string[] { "STATUS", "items" }));
 					unit["NachrichtTeil" + response_context, "Nachricht"] = response_jso.GetText("DATUM");
@@ -358,7 +359,7 @@ namespace DDBAC.Web.Scraper
 			if (response_jso_accounts == null)
 			{
 				JsonObject response_jso = RequestJson(null, null, "https://www.garbevo.de/portal/unser-online-banking/onlinesparen/meine_anlagen/inline_content_konto.jsp", "GET", @"https://www.garbevo.de/portal/unser-online-banking/onlinesparen/index_onlinesparen.jsp");
-				response_jso_accounts = (object[])response_jso.GetValue(new string[] { "items" });
+				response_jso_accounts = (object[])response_jso.GetValue(new string[] { "STATUS", "items" });
 			}
 
 			FormFields kontoumsaetze_p = new UrlEncodedFormFields(currentDoc.Encoding);
@@ -396,8 +397,9 @@ namespace DDBAC.Web.Scraper
 			foreach (string o in (object[])response_jso_accountstatement.GetValue(new string[] { "STATUS", "items", "items" }))
 				kto_info_builder.Append(o).Append(',');
 
-			// This drops the trailing comma in the same way. An empty items list throws here.
-			kto_info_builder.Length = kto_info_builder.Length - 1;
+			// This drops the trailing comma in the same way.
+			if (kto_info_builder.Length > 0)
+				kto_info_builder.Length = kto_info_builder.Length - 1;
 
 			unit_multiple_account_statements_oneyear["NachrichtPart:1", 1] = kto_info_builder.ToString();
 			decimal? kto_balance = Utilities.ParseDecimal(response_jso_accountstatement.GetText("KONTOSTAND"));
