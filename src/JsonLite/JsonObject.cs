@@ -25,11 +25,7 @@ namespace JsonLite
 		{
 			// With several keys, every key but the last must name a nested object; a missing one
 			// gives null.
-			if (key.Length > 1)
-                return values.ContainsKey(key[0]) ? ((JsonObject)values[key[0]]).GetValueAt( 1, key) : null;
-			if(!values.ContainsKey(key[0]))
-				return null;
-			return values[key[0]];
+			return GetValueAt(0, key);
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -249,8 +245,9 @@ namespace JsonLite
 									if (t == 0)
 									{
 										// An empty array has no element.
-										if (l.Count > 0 || c.Substring(k, i - k).Trim().Length > 0)
-											l.Add(ParseValue(c.Substring(k, i - k).Trim()));
+										string e = c.Substring(k, i - k).Trim();
+										if (l.Count > 0 || e.Length > 0)
+											l.Add(ParseValue(e));
 										return l.ToArray();
 									}
 									--t;
