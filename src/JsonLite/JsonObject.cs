@@ -37,7 +37,7 @@ namespace JsonLite
 				return null;
 			if(typeof(String).Equals(o.GetType()))
 				return (String)o;
-			throw new Exception(Resources.StringDecoder.MeUdZeue46(20124)+ o.GetType());
+			throw new Exception(Resources.StringDecoder.Decode(20124)+ o.GetType());
 		}
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace JsonLite
 				return false;
 			if (typeof(Boolean).Equals(o.GetType()))
 				return (Boolean)o;
-			throw new Exception(Resources.StringDecoder.MeUdZeue46(20124) + o.GetType());
+			throw new Exception(Resources.StringDecoder.Decode(20124) + o.GetType());
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -80,15 +80,15 @@ namespace JsonLite
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override string ToString()
 		{
-			StringBuilder sb = new StringBuilder(Resources.StringDecoder.MeUdZeue46(20210));
+			StringBuilder sb = new StringBuilder(Resources.StringDecoder.Decode(20210));
 			foreach (KeyValuePair<string, object> kvp in values)
 			{
 				sb.Append(kvp.Key);
-				sb.Append(Resources.StringDecoder.MeUdZeue46(20218));
+				sb.Append(Resources.StringDecoder.Decode(20218));
 				sb.Append(FormatValue(kvp.Value));
-				sb.Append(Resources.StringDecoder.MeUdZeue46(132));
+				sb.Append(Resources.StringDecoder.Decode(132));
 			}
-			sb.Append(Resources.StringDecoder.MeUdZeue46(6482));
+			sb.Append(Resources.StringDecoder.Decode(6482));
 			return sb.ToString();
 		}
 
@@ -96,12 +96,12 @@ namespace JsonLite
         private static string FormatValue(Object c)
 		{
 			if (c == null)
-				return Resources.StringDecoder.MeUdZeue46(20228);
+				return Resources.StringDecoder.Decode(20228);
 			if (c.GetType() == typeof(String) || c.GetType() == typeof(JsonObject) || c.GetType() == typeof(Boolean))
 				return c.ToString();
 			if (c.GetType() == typeof(Object[]))
 			{
-				StringBuilder sb = new StringBuilder(Resources.StringDecoder.MeUdZeue46(9044));
+				StringBuilder sb = new StringBuilder(Resources.StringDecoder.Decode(9044));
 				for (int i = 0; i < ((Object[])c).Length; ++i)
 					sb.Append(FormatValue(((Object[])c)[i])).Append(',');
 				// Removes the comma appended after the last element; an empty array has none.
@@ -109,7 +109,7 @@ namespace JsonLite
 					--sb.Length;
 				return sb.Append(']').ToString();
 			}
-			return Resources.StringDecoder.MeUdZeue46(20240);
+			return Resources.StringDecoder.Decode(20240);
 		}
 
         /// <summary>
@@ -269,9 +269,9 @@ namespace JsonLite
 				case '{':
 					return Parse(c);
 			}
-			if (c.Equals(Resources.StringDecoder.MeUdZeue46(8226)))
+			if (c.Equals(Resources.StringDecoder.Decode(8226)))
 				return true;
-			if (c.Equals(Resources.StringDecoder.MeUdZeue46(8238)))
+			if (c.Equals(Resources.StringDecoder.Decode(8238)))
 				return false;
 			// Anything not matched, such as a number, is kept as its raw text.
 			return c;

@@ -9,10 +9,5 @@ namespace Resources
 		{
 			return "#" + id;
 		}
-
-		internal static string MeUdZeue46(int id)
-		{
-			return Decode(id);
-		}
 	}
 }
