@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace JsonLite
 {
-	[DefaultMember("Item")]
 	class JsonObject
 	{
 		Dictionary<string, object> values;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static JsonObject Parse(String c)
 		{
 			Dictionary<String, Object> o;
@@ -20,7 +16,6 @@ namespace JsonLite
 			return null;
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public object GetValue(params string[] key)
 		{
 			// With several keys, every key but the last must name a nested object; a missing one
@@ -28,7 +23,6 @@ namespace JsonLite
 			return GetValueAt(0, key);
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public String GetString(params string[] key)
 		{
 			Object o = GetValue(key);
@@ -43,14 +37,12 @@ namespace JsonLite
         /// <summary>
         /// The value under key as text, whatever its type; null when the key is missing.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public String GetText(string key)
 		{
 			Object o = GetValue(key);
 			return o == null ? null : FormatValue(o);
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetBool(params string[] key)
 		{
 			Object o = GetValue(key);
@@ -61,23 +53,19 @@ namespace JsonLite
 			throw new Exception(Resources.StringDecoder.Decode(20124) + o.GetType());
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetStringByPath(String c) { return GetString(c.Split('.')); }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool HasPath(params string[] key)
 		{
 			return GetValue(key) != null;
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsOfType(Type c, params string[] key)
 		{
 			Object o = GetValue(key);
 			return o != null && c.Equals(o.GetType());
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override string ToString()
 		{
 			StringBuilder sb = new StringBuilder(Resources.StringDecoder.Decode(20210));
@@ -92,7 +80,6 @@ namespace JsonLite
 			return sb.ToString();
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string FormatValue(Object c)
 		{
 			if (c == null)
@@ -116,7 +103,6 @@ namespace JsonLite
         /// Scans with a small state machine: 0 waits for '{', 1 waits for a key's opening quote, 2
         /// reads the key, 3 waits for ':', 4 reads the value, 5 is inside a quoted value.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool TryParseObject(String c, out Dictionary<String, Object> o)
 		{
 			if (String.IsNullOrEmpty(c))
@@ -212,7 +198,6 @@ namespace JsonLite
 			return false;
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static object ParseValue(String c)
 		{
 			if (String.IsNullOrEmpty(c))
@@ -277,13 +262,11 @@ namespace JsonLite
 			return c;
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private JsonObject(Dictionary<string, object> c)
 		{
 			values = c;
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private object GetValueAt(int c,params String[] key)
 		{
 			// c is the index of the key used at this level.

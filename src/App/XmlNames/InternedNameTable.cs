@@ -10,13 +10,11 @@ namespace App.XmlNames
 	{
 		private NameTable innerTable;
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal InternedNameTable()
 		{
 			innerTable = new NameTable();
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal string GetOrAdd(string key)
 		{
 			// Get returns null when the name is absent; only then is it added. Add on its own also
@@ -29,19 +27,16 @@ namespace App.XmlNames
 			return existing;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override string Add(string key)
 		{
 			return innerTable.Add(key);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override string Get(string key)
 		{
 			return innerTable.Get(key);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override string Get(char[] array, int offset, int length)
 		{
 			// Looks up the characters array[offset..offset+length) without allocating a new string
@@ -49,7 +44,6 @@ namespace App.XmlNames
 			return innerTable.Get(array, offset, length);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override string Add(char[] array, int offset, int length)
 		{
 			return innerTable.Add(array, offset, length);

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Runtime.CompilerServices;
 using Resources;
 
 namespace Collections.KeyValue {
@@ -8,19 +7,16 @@ namespace Collections.KeyValue {
         /// <summary>
         /// One pair of code and text; the message is the formatted pair.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public KeyValueException(string key, string value)
             : base(FormatPairs(new string[,] { { key, value } })) {
             SetPair(key, value);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public KeyValueException(string key, string value, string tag)
             : this(key, value) {
             this.tag = tag;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetPair(string key, string value) {
             // Replaces any earlier pairs with a single one-row table, so currentIndex 0 is the
             // only valid row.
@@ -29,7 +25,6 @@ namespace Collections.KeyValue {
             };
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string FormatPairs(string[,] source) {
             // Returns null rather than an empty string when there is no array or it has no
             // elements.
@@ -47,7 +42,6 @@ namespace Collections.KeyValue {
             return builder.ToString();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string CurrentValue() {
             if (pairs != null && pairs.Length != 0) {
                 // Throws if currentIndex lies outside the rows of pairs.
@@ -57,7 +51,6 @@ namespace Collections.KeyValue {
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string CurrentKey() {
             if (pairs != null && pairs.Length != 0) {
                 return pairs[currentIndex, 0];
@@ -66,13 +59,11 @@ namespace Collections.KeyValue {
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string Tag() { return tag; }
 
         /// <summary>
         /// Returns the stored array itself, so callers can change its contents.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string[,] Pairs() { return pairs; }
 
         private int currentIndex;
