@@ -8,10 +8,10 @@ namespace JsonLite
 	{
 		Dictionary<string, object> values;
 
-        public static JsonObject Parse(String c)
+        public static JsonObject Parse(String text)
 		{
 			Dictionary<String, Object> o;
-            if (TryParseObject(c, out o))
+            if (TryParseObject(text, out o))
 				return new JsonObject(o);
 			return null;
 		}
@@ -53,17 +53,17 @@ namespace JsonLite
 			throw new Exception(Resources.StringDecoder.Decode(20124) + o.GetType());
 		}
 
-        public string GetStringByPath(String c) { return GetString(c.Split('.')); }
+        public string GetStringByPath(String path) { return GetString(path.Split('.')); }
 
         public bool HasPath(params string[] key)
 		{
 			return GetValue(key) != null;
 		}
 
-        public bool IsOfType(Type c, params string[] key)
+        public bool IsOfType(Type type, params string[] key)
 		{
 			Object o = GetValue(key);
-			return o != null && c.Equals(o.GetType());
+			return o != null && type.Equals(o.GetType());
 		}
 
         public override string ToString()
@@ -80,19 +80,19 @@ namespace JsonLite
 			return sb.ToString();
 		}
 
-        private static string FormatValue(Object c)
+        private static string FormatValue(Object value)
 		{
-			if (c == null)
+			if (value == null)
 				return Resources.StringDecoder.Decode(20228);
-			if (c.GetType() == typeof(String) || c.GetType() == typeof(JsonObject) || c.GetType() == typeof(Boolean))
-				return c.ToString();
-			if (c.GetType() == typeof(Object[]))
+			if (value.GetType() == typeof(String) || value.GetType() == typeof(JsonObject) || value.GetType() == typeof(Boolean))
+				return value.ToString();
+			if (value.GetType() == typeof(Object[]))
 			{
 				StringBuilder sb = new StringBuilder(Resources.StringDecoder.Decode(9044));
-				for (int i = 0; i < ((Object[])c).Length; ++i)
-					sb.Append(FormatValue(((Object[])c)[i])).Append(',');
+				for (int i = 0; i < ((Object[])value).Length; ++i)
+					sb.Append(FormatValue(((Object[])value)[i])).Append(',');
 				// Removes the comma appended after the last element; an empty array has none.
-				if (((Object[])c).Length > 0)
+				if (((Object[])value).Length > 0)
 					--sb.Length;
 				return sb.Append(']').ToString();
 			}
@@ -103,9 +103,9 @@ namespace JsonLite
         /// Scans with a small state machine: 0 waits for '{', 1 waits for a key's opening quote, 2
         /// reads the key, 3 waits for ':', 4 reads the value, 5 is inside a quoted value.
         /// </summary>
-        private static bool TryParseObject(String c, out Dictionary<String, Object> o)
+        private static bool TryParseObject(String text, out Dictionary<String, Object> o)
 		{
-			if (String.IsNullOrEmpty(c))
+			if (String.IsNullOrEmpty(text))
 			{
 				o = null;
 				return false;
@@ -115,33 +115,33 @@ namespace JsonLite
 			// depth inside the current value.
 			int i = 0, s = 0, n = 0;
 			String k = "";
-			for (int j = 0; j < c.Length; ++j)
+			for (int j = 0; j < text.Length; ++j)
 			{
 				switch (s)
 				{
 					case 0:
-						if (c[j] == '{')
+						if (text[j] == '{')
 							s = 1;
 						continue;
 					case 1:
-						if (c[j] == '"')
+						if (text[j] == '"')
 						{
 							i = j + 1;
 							s = 2;
 						}
 						// A closing brace before any key ends an empty object.
-						else if (c[j] == '}')
+						else if (text[j] == '}')
 							return true;
 						continue;
 					case 2:
-						if (c[j] == '"')
+						if (text[j] == '"')
 						{
-							k = c.Substring(i, j - i);
+							k = text.Substring(i, j - i);
 							s = 3;
 						}
 						continue;
 					case 3:
-						if (c[j] == ':')
+						if (text[j] == ':')
 						{
 							i = j + 1;
 							s = 4;
@@ -150,7 +150,7 @@ namespace JsonLite
 					case 4:
 						// Commas and closing braces end a value only at depth zero, so nested
 						// arrays and objects stay in one piece.
-						switch (c[j])
+						switch (text[j])
 						{
 							// Quoted text moves to state 5, so brackets, commas and braces inside
 							// it are not counted.
@@ -165,7 +165,7 @@ namespace JsonLite
 								if (n == 0)
 								{
 									// A closing brace at depth zero ends the whole object.
-									o[k] = ParseValue(c.Substring(i, j - i).Trim());
+									o[k] = ParseValue(text.Substring(i, j - i).Trim());
 									return true;
 								}
 								--n;
@@ -177,7 +177,7 @@ namespace JsonLite
 								if (n == 0)
 								{
 									// The indexer is used, so a repeated key keeps its last value.
-									o[k] = ParseValue(c.Substring(i, j - i).Trim());
+									o[k] = ParseValue(text.Substring(i, j - i).Trim());
 									s = 1;
 								}
 								continue;
@@ -187,9 +187,9 @@ namespace JsonLite
 					case 5:
 						// A backslash escapes the next character, so an escaped quote does not
 						// end the text.
-						if (c[j] == '\\')
+						if (text[j] == '\\')
 							++j;
-						else if (c[j] == '"')
+						else if (text[j] == '"')
 							s = 4;
 						continue;
 				}
@@ -198,11 +198,11 @@ namespace JsonLite
 			return false;
 		}
 
-        private static object ParseValue(String c)
+        private static object ParseValue(String text)
 		{
-			if (String.IsNullOrEmpty(c))
+			if (String.IsNullOrEmpty(text))
 				return null;
-			switch (c[0])
+			switch (text[0])
 			{
 				case '[':
 					{
@@ -210,13 +210,13 @@ namespace JsonLite
 						// t is the nesting depth and k is where the current element starts;
 						// elements split only on commas at depth zero and outside quoted text.
 						int t = 0, k = 1;
-						for (int i = 1; i < c.Length; ++i)
+						for (int i = 1; i < text.Length; ++i)
 						{
-							switch (c[i])
+							switch (text[i])
 							{
 								case '"':
-									for (++i; i < c.Length && c[i] != '"'; ++i)
-										if (c[i] == '\\')
+									for (++i; i < text.Length && text[i] != '"'; ++i)
+										if (text[i] == '\\')
 											++i;
 									continue;
 								case '[':
@@ -230,7 +230,7 @@ namespace JsonLite
 									if (t == 0)
 									{
 										// An empty array has no element.
-										string e = c.Substring(k, i - k).Trim();
+										string e = text.Substring(k, i - k).Trim();
 										if (l.Count > 0 || e.Length > 0)
 											l.Add(ParseValue(e));
 										return l.ToArray();
@@ -240,7 +240,7 @@ namespace JsonLite
 								case ',':
 									if (t == 0)
 									{
-										l.Add(ParseValue(c.Substring(k, i - k).Trim()));
+										l.Add(ParseValue(text.Substring(k, i - k).Trim()));
 										k = i + 1;
 									}
 									continue;
@@ -250,31 +250,30 @@ namespace JsonLite
 					}
 				case '"':
 					// Drops the first and last character, so "ab" in quotes gives ab.
-					return c.Substring(1, c.Length - 2);
+					return text.Substring(1, text.Length - 2);
 				case '{':
-					return Parse(c);
+					return Parse(text);
 			}
-			if (c.Equals(Resources.StringDecoder.Decode(8226)))
+			if (text.Equals(Resources.StringDecoder.Decode(8226)))
 				return true;
-			if (c.Equals(Resources.StringDecoder.Decode(8238)))
+			if (text.Equals(Resources.StringDecoder.Decode(8238)))
 				return false;
 			// Anything not matched, such as a number, is kept as its raw text.
-			return c;
+			return text;
 		}
 
-        private JsonObject(Dictionary<string, object> c)
+        private JsonObject(Dictionary<string, object> values)
 		{
-			values = c;
+			this.values = values;
 		}
 
-        private object GetValueAt(int c,params String[] key)
+        private object GetValueAt(int index,params String[] key)
 		{
-			// c is the index of the key used at this level.
-			if (key.Length > c + 1)
-                return values.ContainsKey(key[c]) ? ((JsonObject)values[key[c]]).GetValueAt(c + 1, key) : null;
-			if (!values.ContainsKey(key[c]))
+			if (key.Length > index + 1)
+                return values.ContainsKey(key[index]) ? ((JsonObject)values[key[index]]).GetValueAt(index + 1, key) : null;
+			if (!values.ContainsKey(key[index]))
 				return null;
-			return values[key[c]];
+			return values[key[index]];
 		}
 	}
 }
