@@ -48,7 +48,7 @@ namespace DDBAC.Web.Scraper
 		
 		protected BACContact contact = null;
 		private bool bankParametersProcessed = false;
-		internal BACSegments bpdSegments;
+		internal BACSegments balanceSegments;
 		protected bool waitingForSecureAnswer = false;
 		private int? sessionTimeout = null;
 
@@ -75,7 +75,7 @@ namespace DDBAC.Web.Scraper
 
 		public BACWebScraper() 
 		{
-			bpdSegments = new BACSegments();
+			balanceSegments = new BACSegments();
             HtmlWeb.Timeout = BACConfig.Timeout;
 			Ticket = BACBanking.Ticket;
 		}
@@ -104,18 +104,18 @@ namespace DDBAC.Web.Scraper
 				string strScraperText = ToString();
 				if (strScraperText.StartsWith("DDBAC.Web.Scraper."))
 					strScraperText = strScraperText.Substring("DDBAC.Web.Scraper.".Length);
-				string strUserId = "S1" + strScraperText;
+				string strMediumId = "S1" + strScraperText;
 				
 				ParameterInfo parameter = new ParameterInfo();
 				parameter.ID = "PIN";
-				parameter.Name = BACSecurityMediaDetail.GetPinRequirements(strUserId);
+				parameter.Name = BACSecurityMediaDetail.GetPinRequirements(strMediumId);
 				if (String.IsNullOrEmpty(parameter.Name))
 					parameter.Name = parameter.ID;
-				parameter.MinLength = BACSecurityMediaDetail.GetMinPinLength(strUserId);
-				parameter.MaxLength = BACSecurityMediaDetail.GetMaxPinLength(strUserId);
+				parameter.MinLength = BACSecurityMediaDetail.GetMinPinLength(strMediumId);
+				parameter.MaxLength = BACSecurityMediaDetail.GetMaxPinLength(strMediumId);
 				parameter.IsPassword = true;
 				parameter.ShowCrypted = true;
-				if (BACSecurityMediaDetail.IsPinOnlyNumeric(strUserId))
+				if (BACSecurityMediaDetail.IsPinOnlyNumeric(strMediumId))
 					parameter.Type = ParameterType.Number;
 				else
 					parameter.Type = ParameterType.String;
@@ -156,7 +156,7 @@ namespace DDBAC.Web.Scraper
 			this.contact = aContact;
 			this.security = aSecurity;
 			// Balances that ProcessHKVVB stored for an earlier dialog are dropped.
-			this.bpdSegments.Clear ();
+			this.balanceSegments.Clear ();
 			BACMessage message = new BACMessage ();
 			BACTransaction hkidn = null;
 			BACTransaction hkvvb = null;
@@ -230,11 +230,11 @@ namespace DDBAC.Web.Scraper
 					hkidn.Acknowledgement = Acknowledgement ("RMS", pe.Pairs ());
 				message.Acknowledgement = Acknowledgement ("RMG", "9999", " fehlgeschlagen");
 			} 
-			catch(ReportingException field)
+			catch (ReportingException ex)
 			{
 				string errMsg = string.Format("Processing problem:" + System.Environment.NewLine + 
-					"{0}" + System.Environment.NewLine, field.Message);
-				throw new BACException(this.Ticket, errMsg, field) 
+					"{0}" + System.Environment.NewLine, ex.Message);
+				throw new BACException(this.Ticket, errMsg, ex) 
 				{ErrorCustomerText = "Ein Verarbeitungsfehler ist aufgetreten"};
 			}
             catch (WebException)
@@ -392,18 +392,18 @@ namespace DDBAC.Web.Scraper
 				array[length, 0] = "AuthTan";
 				array[length, 1] = "Hangover on card reader or order a mobileTAN";
 				BACSegment segment = Acknowledgement ("RMS", array);
-				int num = 1;
+				int parameterNumber = 1;
 				// The AuthTan row is row index length, which is Response number length+1. This
 				// only holds while every earlier text wraps to a single line. Example: two
 				// one-line responses put AuthTan at Response3.
 				length++;
-				foreach (BACTwoStepProcedure twoStepProcedur in twoStepProcedures) 
+				foreach (BACTwoStepProcedure twoStepProcedure in twoStepProcedures) 
 				{
-					// Subclasses can filter procedures here. num only advances for accepted
-					// procedures, so the parameters stay contiguous.
-					if (this.IsPossibleAuthenticationForLogin (twoStepProcedur.SecurityFunction)) 
+					// Subclasses can filter procedures here. parameterNumber only advances for
+					// accepted procedures, so the parameters stay contiguous.
+					if (this.IsPossibleAuthenticationForLogin (twoStepProcedure.SecurityFunction)) 
 					{
-						segment["Response" + length.ToString (), "Parameter" + num++] = twoStepProcedur.SecurityFunction;
+						segment["Response" + length.ToString (), "Parameter" + parameterNumber++] = twoStepProcedure.SecurityFunction;
 					}
 				}
 				return segment;
@@ -433,7 +433,7 @@ namespace DDBAC.Web.Scraper
 				}
 				if (transaction.OrderSegment.Type == orderSegmentType)
 				{
-					RequestSecureAnswer(transaction, question, reference, (BACPhotoTan)null, (string)null);
+					RequestSecureAnswer(transaction, question, reference, null, null);
 					return;
 				}
 			}
@@ -473,29 +473,29 @@ namespace DDBAC.Web.Scraper
 		{
 			// Turns the transaction into a TAN request. Its earlier responses are replaced by one
 			// HITAN (TanProcess 4) and code 3920.
-			BACSegment hkTan = new BACSegment("HITAN", 6);
+			BACSegment hiTan = new BACSegment("HITAN", 6);
 			BACSecurityFunction securityFunction = contact.GetActiveSecurityFunction();
-			hkTan["TanProcess", 1] = 4;
+			hiTan["TanProcess", 1] = 4;
 			if (securityFunction.TanMedium != null)
 			{
-				hkTan["TanMedium", 1] = securityFunction.TanMedium.TANMediumBezeichnung;
+				hiTan["TanMedium", 1] = securityFunction.TanMedium.TANMediumBezeichnung;
 			}
-			hkTan["ReferenceRequestSegmentAction", 1] = question;
-			hkTan["ReferenceRequestSegmentNumber", 1] = reference;
+			hiTan["ReferenceRequestSegmentAction", 1] = question;
+			hiTan["ReferenceRequestSegmentNumber", 1] = reference;
 			transaction.ResponseSegments.Clear();
-			transaction.ResponseSegments.Add(hkTan);
+			transaction.ResponseSegments.Add(hiTan);
 			transaction.Acknowledgement = Acknowledgement("RMS", "3920", "TAN required.");
 			// If both a photoTAN and an HHDUC challenge are given, the HHDUC one is written last
 			// and replaces the other.
 			if (photoTan != null)
-				hkTan["Challenge", 1] = photoTan.GetChallengeBytes();
+				hiTan["Challenge", 1] = photoTan.GetChallengeBytes();
 			if (challengeHHDUC != null)
-				hkTan["Challenge", 1] = Encoding.UTF8.GetBytes(challengeHHDUC);
+				hiTan["Challenge", 1] = Encoding.UTF8.GetBytes(challengeHHDUC);
 
 			// non-interactive
 			if (Dialog == null)
 			{
-				BACChallengeResponseData responseData = new BACChallengeResponseData(hkTan, securityFunction);
+				BACChallengeResponseData responseData = new BACChallengeResponseData(hiTan, securityFunction);
 				// Because we are in another thread, we need to use the main thread
 				BACBanking.DialogDataProvider.RunInMainThread(new BACDialogDataProvider.Action(delegate
 				{
@@ -515,7 +515,7 @@ namespace DDBAC.Web.Scraper
 				// The reference is written into the order segment so the finishing call can match
 				// the TAN to this request.
 				transaction.OrderSegment["SegAction", 1] = reference;
-				message.AddTransaction(transaction.OrderSegment).ResponseSegments.Add(hkTan);
+				message.AddTransaction(transaction.OrderSegment).ResponseSegments.Add(hiTan);
 				// A failed submission throws, so the order's own error path acknowledges it.
 				FinishTwoStepTransactionImpl(message, userTan);
 				transaction.Acknowledgement = Acknowledgement("RMS", "0020", "Nachricht erhalten");
@@ -568,13 +568,13 @@ namespace DDBAC.Web.Scraper
 		
 		protected virtual void ExecuteHKSAL (BACSegment bpdSegment, BACAccount executingAccount, BACTransaction transaction, bool allAccounts) 
 		{
-			foreach (BACSegment segmentCopy in this.bpdSegments) 
+			foreach (BACSegment balanceSegment in this.balanceSegments) 
 			{
 				// "&&" binds tighter than "||": with allAccounts every segment is added; otherwise
 				// only the first segment matching both bank code and account number.
-				if (allAccounts || (string) segmentCopy["AccountIdentification", "BankCode"] == executingAccount.BankCode && BACAccount.AreEqualAccountNumbers ((string) segmentCopy["AccountIdentification", "AccountNumber"], executingAccount.AccountNumber)) 
+				if (allAccounts || (string) balanceSegment["AccountIdentification", "BankCode"] == executingAccount.BankCode && BACAccount.AreEqualAccountNumbers ((string) balanceSegment["AccountIdentification", "AccountNumber"], executingAccount.AccountNumber)) 
 				{
-					transaction.ResponseSegments.Add (segmentCopy);
+					transaction.ResponseSegments.Add (balanceSegment);
 					if (!allAccounts)
 						break;
 				}
@@ -773,12 +773,12 @@ namespace DDBAC.Web.Scraper
 					// empty list allows every type.
 					for (int i = 1; i < 9; i++)
 					{
-						string str = (string) bpdSegment["Parameter", "AllowedOrderType" + i];
-						if (str == null)
+						string allowedOrderType = (string) bpdSegment["Parameter", "AllowedOrderType" + i];
+						if (allowedOrderType == null)
 						{
 							break;
 						}
-						allowedOrderTypes += str;
+						allowedOrderTypes += allowedOrderType;
 					}
 					if (allowedOrderTypes != "" && !allowedOrderTypes.Contains(System.Convert.ToString(orderSegment["OrderType", 1])))
 						throw new KeyValueException(HBCI_ERROR, "Requesting IBAN not supported in HKIBN.");
@@ -846,31 +846,31 @@ namespace DDBAC.Web.Scraper
 		/// Collects the fields that all two-step transfer orders share. Amount/Value must be
 		/// present because of the decimal cast.
 		/// </summary>
-		private TwoStepParameters ReadTwoStepParameters (BACSegment orderSegment, int maxMethods)
+		private TwoStepParameters ReadTwoStepParameters (BACSegment orderSegment, int maxPurposeLines)
 		{
 			TwoStepParameters parameters = new TwoStepParameters ();
-			parameters.FirstAccount = ReadAccountReference (orderSegment, "OrderingAccount");
-			parameters.SecondAccount = ReadAccountReference (orderSegment, "RecipientAccount");
-			parameters.Name = (string) orderSegment["RecipientName", 1];
-			parameters.SecondName = (string) orderSegment["RecipientName2", 1];
-			parameters.MaxAmount = (decimal) orderSegment["Amount", "Value"];
-			parameters.Unit = (string) orderSegment["Amount", "Currency"];
-			parameters.SelectedMethod = (string) orderSegment["TextKey", 1];
-			parameters.SupportedMethods = new List<string> ();
+			parameters.OrderingAccount = ReadAccountReference (orderSegment, "OrderingAccount");
+			parameters.RecipientAccount = ReadAccountReference (orderSegment, "RecipientAccount");
+			parameters.RecipientName = (string) orderSegment["RecipientName", 1];
+			parameters.RecipientName2 = (string) orderSegment["RecipientName2", 1];
+			parameters.Amount = (decimal) orderSegment["Amount", "Value"];
+			parameters.Currency = (string) orderSegment["Amount", "Currency"];
+			parameters.TextKey = (string) orderSegment["TextKey", 1];
+			parameters.PurposeLines = new List<string> ();
 			bool skipEmpty = true;
 			// Reads Purpose lines 99 down to 1 and drops trailing empty lines, while keeping gaps
 			// inside. Example: lines 1 and 3 set with line 2 empty gives 3 entries; only line 1
 			// set gives 1.
 			for (int i = 99; i >= 1; i--)
 			{
-				string method = (string) orderSegment["Purpose", "Line" + i.ToString ()];
-				if (method != null && method.Length > 0)
+				string line = (string) orderSegment["Purpose", "Line" + i.ToString ()];
+				if (line != null && line.Length > 0)
 					skipEmpty = false;
 				if (!skipEmpty)
-					parameters.SupportedMethods.Insert (0, method);
+					parameters.PurposeLines.Insert (0, line);
 			}
-			if (parameters.SupportedMethods.Count > maxMethods)
-				throw new KeyValueException (HBCI_ERROR, "Too many purpose lines, max. " + maxMethods.ToString () + ".");
+			if (parameters.PurposeLines.Count > maxPurposeLines)
+				throw new KeyValueException (HBCI_ERROR, "Too many purpose lines, max. " + maxPurposeLines.ToString () + ".");
 			return parameters;
 		}
 
@@ -884,23 +884,23 @@ namespace DDBAC.Web.Scraper
 			TwoStepParameters parameters = ReadTwoStepParameters (orderSegment, (int) bpdSegment["SegmentParameters", "MaxPurposeLines"]);
 			for (int i = 1; i < 100; ++i) 
 			{
-				string str = (string) bpdSegment["SegmentParameters", "AllowedTextKey" + i];
-				if (str == null)
+				string allowedTextKey = (string) bpdSegment["SegmentParameters", "AllowedTextKey" + i];
+				if (allowedTextKey == null)
 				{
 					throw new KeyValueException(HBCI_ERROR, "Unsupported HKSPA.");
 				}
-				if (parameters.SelectedMethod == str)
+				if (parameters.TextKey == allowedTextKey)
 				{
 					break;
 				}
 			}
 
-			if (int.Parse (parameters.SecondAccount.CountryCode) != this.contact.CountryCode || int.Parse (parameters.FirstAccount.CountryCode) != this.contact.CountryCode) 
+			if (int.Parse (parameters.RecipientAccount.CountryCode) != this.contact.CountryCode || int.Parse (parameters.OrderingAccount.CountryCode) != this.contact.CountryCode) 
 			{
 				throw new KeyValueException(HBCI_ERROR, "Invalid HKSPA.");
 			}
 
-			if (string.IsNullOrEmpty (parameters.SecondAccount.BankCode)) 
+			if (string.IsNullOrEmpty (parameters.RecipientAccount.BankCode)) 
 			{
                 throw new KeyValueException(HBCI_ERROR, "Home account, call bank support.");
 			}
@@ -988,8 +988,8 @@ namespace DDBAC.Web.Scraper
 						DateTime startDate = (DateTime) (trans.OrderSegment["StartDate", 1] ?? DateTime.MinValue);
 						DateTime endDate = (DateTime) (trans.OrderSegment["EndDate", 1] ?? DateTime.MinValue);
 						fAllAccounts = false;
-						bool? flag23 = (bool?) trans.OrderSegment["AllAccounts", 1];
-						if (flag23 != null && (bool) flag23)
+						bool? allAccounts = (bool?) trans.OrderSegment["AllAccounts", 1];
+						if (allAccounts != null && (bool) allAccounts)
 							fAllAccounts = true;
 						ExecuteHKKAZ (bpdSegmentCorresponding, executingAccount, trans, fAllAccounts, startDate, endDate);
 						break;
@@ -1011,29 +1011,29 @@ namespace DDBAC.Web.Scraper
 						responses = executedResponses;
 						ExecuteHKDAB (bpdSegmentCorresponding, executingAccount, trans);
 						// Post processing
-						foreach (BACSegment segmentResult2 in trans.ResponseSegments) 
+						foreach (BACSegment responseSegment in trans.ResponseSegments) 
 						{
-							if (String.IsNullOrEmpty ((string) segmentResult2["OrderId", 1]))
-								segmentResult2["OrderId", 1] = GenerateOrderId (segmentResult2);
+							if (String.IsNullOrEmpty ((string) responseSegment["OrderId", 1]))
+								responseSegment["OrderId", 1] = GenerateOrderId (responseSegment);
 						}
 						break;
 
 					case "HKDAE":
-						VirtualDate execDate1 = VirtualDate.Parse ((string) trans.OrderSegment["Execution", "Date"]);
-						int day1 = (int) trans.OrderSegment["Execution", "Day"];
-						string execTimeUnit1 = (string) trans.OrderSegment["Execution", "TimeUnit"];
-						if (execDate1.isVirtual)
+						VirtualDate daeExecDate = VirtualDate.Parse ((string) trans.OrderSegment["Execution", "Date"]);
+						int daeDay = (int) trans.OrderSegment["Execution", "Day"];
+						string daeTimeUnit = (string) trans.OrderSegment["Execution", "TimeUnit"];
+						if (daeExecDate.isVirtual)
 							throw new KeyValueException(HBCI_ERROR, "Date should not be virtual.");
-						if (execTimeUnit1 == "T") 
+						if (daeTimeUnit == "T") 
 						{
-							if (day1 != execDate1.Day)
+							if (daeDay != daeExecDate.Day)
 								throw new KeyValueException(HBCI_ERROR, "Execution day equals not collection day.");
 						}
-						else if (execTimeUnit1 == "W") 
+						else if (daeTimeUnit == "W") 
 						{
 							// For weekly orders, Day is compared with the .NET DayOfWeek value,
 							// where Sunday is 0.
-							if (day1 != (int) execDate1.DayOfWeek)
+							if (daeDay != (int) daeExecDate.DayOfWeek)
 								throw new KeyValueException(HBCI_ERROR, "Execution day equals not collection day.");
 						}
 						ExecuteHKDAE (bpdSegmentCorresponding, executingAccount, trans);
@@ -1107,21 +1107,21 @@ namespace DDBAC.Web.Scraper
 						break;
 						
 					case "HKCDE":
-						VirtualDate execDate4 = VirtualDate.Parse ((string) trans.OrderSegment["Execution", "Date"]);
-						int day4 = (int) trans.OrderSegment["Execution", "Day"];
-						string execTimeUnit4 = (string) trans.OrderSegment["Execution", "TimeUnit"];
-						if (execDate4.isVirtual)
+						VirtualDate cdeExecDate = VirtualDate.Parse ((string) trans.OrderSegment["Execution", "Date"]);
+						int cdeDay = (int) trans.OrderSegment["Execution", "Day"];
+						string cdeTimeUnit = (string) trans.OrderSegment["Execution", "TimeUnit"];
+						if (cdeExecDate.isVirtual)
 							throw new KeyValueException(HBCI_ERROR, "Date should not be virtual.");
-						if (execTimeUnit4 == "T") 
+						if (cdeTimeUnit == "T") 
 						{
 							// For monthly orders, day 99 stands for the last day of the month and
 							// is accepted when the execution date falls on the 31st.
-							if ((day4 != execDate4.Day) && ((day4 != 99) || (execDate4.Day != 31)))
+							if ((cdeDay != cdeExecDate.Day) && ((cdeDay != 99) || (cdeExecDate.Day != 31)))
 								throw new KeyValueException(HBCI_ERROR, "Execution day equals not collection day.");
 						}
-						else if (execTimeUnit4 == "W") 
+						else if (cdeTimeUnit == "W") 
 						{
-							if (day4 != (int) execDate4.DayOfWeek)
+							if (cdeDay != (int) cdeExecDate.DayOfWeek)
 								throw new KeyValueException(HBCI_ERROR, "Execution day equals not collection day.");
 						}
 						ExecuteHKCDE (bpdSegmentCorresponding, executingAccount, trans, CreateSepaMessage (bpdSegmentCorresponding, trans));
@@ -1162,16 +1162,16 @@ namespace DDBAC.Web.Scraper
 				// "Auftrag angenommen", 3040, ...}.
 				if (pe.CurrentKey () [0] == '3') 
 				{
-					bool flag4 = false;
-					for (int i5 = 0; i5 < pe.Pairs ().GetLength (0); i5++) 
+					bool hasSuccessCode = false;
+					for (int i = 0; i < pe.Pairs ().GetLength (0); i++) 
 					{
-						if (pe.Pairs () [i5, 0] [0] == '0') 
+						if (pe.Pairs () [i, 0] [0] == '0') 
 						{
-							flag4 = true;
+							hasSuccessCode = true;
 							break;
 						}
 					}
-					if (flag4) 
+					if (hasSuccessCode) 
 					{
 						trans.Acknowledgement = Acknowledgement ("RMS", pe.Pairs ());
 					} 
@@ -1179,28 +1179,28 @@ namespace DDBAC.Web.Scraper
 					{
 						// One extra row for the prepended success response. At least two columns
 						// are needed, because code and text always occupy columns 0 and 1.
-						string[,] array9 = new string[pe.Pairs ().GetLength (0) + 1, System.Math.Max (2, pe.Pairs ().GetLength (1))];
-						array9[0, 0] = responses[0, 0];
-						array9[0, 1] = responses[0, 1];
-						for (int i6 = 0; i6 < pe.Pairs ().GetLength (0); i6++) 
+						string[,] pairs = new string[pe.Pairs ().GetLength (0) + 1, System.Math.Max (2, pe.Pairs ().GetLength (1))];
+						pairs[0, 0] = responses[0, 0];
+						pairs[0, 1] = responses[0, 1];
+						for (int row = 0; row < pe.Pairs ().GetLength (0); row++) 
 						{
-							for (int i7 = 0; i7 < pe.Pairs ().GetLength (1); i7++) 
+							for (int column = 0; column < pe.Pairs ().GetLength (1); column++) 
 							{
-								array9[i6 + 1, i7] = pe.Pairs ()[i6, i7];
+								pairs[row + 1, column] = pe.Pairs ()[row, column];
 							}
 						}
-						trans.Acknowledgement = Acknowledgement ("RMS", array9);
+						trans.Acknowledgement = Acknowledgement ("RMS", pairs);
 					}
                 }
                 else
                 {
                     trans.Acknowledgement = Acknowledgement("RMS", pe.Pairs());
 				}
-			} catch (ReportingException field) {
+			} catch (ReportingException ex) {
 				string errMsg = string.Format("Processing problem:" + System.Environment.NewLine + 
 					"{0}" + System.Environment.NewLine, 
-					field.Message);
-				throw new BACException(this.Ticket, errMsg, field)
+					ex.Message);
+				throw new BACException(this.Ticket, errMsg, ex)
 				{
 					Order = message, 
 					ErrorCustomerText = "Ein Verarbeitungsfehler ist aufgetreten"
@@ -1337,10 +1337,10 @@ namespace DDBAC.Web.Scraper
 
 				if (this.m_aTicket != null) 
 				{
-					BACSegment hibpa = new BACSegment ("HIRMG", 2);
-					hibpa["Response1", "Code"] = "0100";
-					hibpa["Response1", "Text"] = "Message received";
-					message.Acknowledgement = hibpa;
+					BACSegment hirmg = new BACSegment ("HIRMG", 2);
+					hirmg["Response1", "Code"] = "0100";
+					hirmg["Response1", "Text"] = "Message received";
+					message.Acknowledgement = hirmg;
 					this.m_aTicket.TraceMessage (message, "Received message");
 				}
 			} catch (KeyValueException pe) {
@@ -1369,9 +1369,9 @@ namespace DDBAC.Web.Scraper
 			string[] array = Utilities.WrapText (text, 80);
 			for (int i = 0; i < array.Length && i < 99; i++) 
 			{
-				string table2 = "Response" + Convert.ToString (i + 1);
-				segment [table2, "Code"] = code;
-				segment [table2, "Text"] = array[i];
+				string group = "Response" + Convert.ToString (i + 1);
+				segment [group, "Code"] = code;
+				segment [group, "Text"] = array[i];
 			}
 			return segment;
 		}
@@ -1393,9 +1393,9 @@ namespace DDBAC.Web.Scraper
 					string[] array = Utilities.WrapText (Regex.Replace (Regex.Replace (response [i, 1], "<br>", "\r\n"), "</a>", "\r\n"), 80);
 					for (int j = 0; j < array.Length && num < 99; j++, num++) 
 					{
-						string table2 = "Response" + Convert.ToString (num);
-						segment[table2, "Code"] = code;
-						segment[table2, "Text"] = array[j];
+						string group = "Response" + Convert.ToString (num);
+						segment[group, "Code"] = code;
+						segment[group, "Text"] = array[j];
 						// Columns 2 to 11 become Parameter1 to Parameter10; later columns are
 						// ignored. Each value is cut to 35 characters.
 						for (int k = 2; k < response.GetLength (1); k++) 
@@ -1404,7 +1404,7 @@ namespace DDBAC.Web.Scraper
 								string value = response [i, k];
 								value = Regex.Replace (value, "<br>", "\r\n");
 								value = Regex.Replace (value, "</a>", "\r\n");
-								segment [table2, "Parameter" + Convert.ToString(k - 1)] = ((value.Length > 35) ? value.Substring (0, 35) : value);
+								segment [group, "Parameter" + Convert.ToString(k - 1)] = ((value.Length > 35) ? value.Substring (0, 35) : value);
 							}
 						}
 					}
@@ -1434,9 +1434,9 @@ namespace DDBAC.Web.Scraper
 					
 					// Every loaded segment is verified, so a malformed resource fails on the first
 					// load.
-					foreach (BACSegment segHKSAL in bpdSegments) 
+					foreach (BACSegment segment in bpdSegments) 
 					{
-						segHKSAL.Verify ();
+						segment.Verify ();
 					}
 				}
 			}
@@ -1472,8 +1472,8 @@ namespace DDBAC.Web.Scraper
 		protected static BACSegment AssembleHKVVB (BACContact contact) 
 		{
 			BACSegment segment = new BACSegment ("HKVVB", 3);
-			segment["BPDVersion", 1] = (object) ((contact.BankData == null) ? 0 : contact.BankData.Version);
-			segment["UPDVersion", 1] = (object) ((contact.AccountData.UserData == null) ? 0 : contact.AccountData.UserData.Version);
+			segment["BPDVersion", 1] = (contact.BankData == null) ? 0 : contact.BankData.Version;
+			segment["UPDVersion", 1] = (contact.AccountData.UserData == null) ? 0 : contact.AccountData.UserData.Version;
 			segment["LanguageCode", 1] = 0;
 			AssemblyName name = Assembly.GetExecutingAssembly ().GetName ();
 			segment["ProductName", 1] = name.Name;
@@ -1607,7 +1607,7 @@ namespace DDBAC.Web.Scraper
 		protected static void FillStatement(IEnumerable<BACSwiftStatementLine> statementLines, BACSwiftStatement statement, DateTime startDate, DateTime endDate) 
 		{
 			List<BACSwiftStatementLine> list = new List<BACSwiftStatementLine> ();
-			BACSwiftStatementLines statementLines2;
+			BACSwiftStatementLines statementLinesInRange;
 
 			// foreach of all bookings, sorted by date
 			foreach (BACSwiftStatementLine statementLine in statementLines) 
@@ -1651,20 +1651,20 @@ namespace DDBAC.Web.Scraper
                 }
             }
 
-			statementLines2 = statement.StatementLines;
+			statementLinesInRange = statement.StatementLines;
 
 			// opening balance date [MinValue, specific day, day before first booking]
 			if (statement.OpeningBalanceDate == DateTime.MinValue)
 			{
 				if (startDate == DateTime.MinValue)
 				{
-					if (statementLines2.Count == 0)
+					if (statementLinesInRange.Count == 0)
 					{
 						statement.OpeningBalanceDate = System.DateTime.Today;
 					}
 					else
 					{
-						statement.OpeningBalanceDate = statementLines2[0].EntryDate.AddDays(-1);
+						statement.OpeningBalanceDate = statementLinesInRange[0].EntryDate.AddDays(-1);
 					}
 				}
 				else
@@ -1678,14 +1678,14 @@ namespace DDBAC.Web.Scraper
             {
 				if (endDate == DateTime.MaxValue)
 				{
-					if (statementLines2.Count == 0)
+					if (statementLinesInRange.Count == 0)
 					{
 						statement.ClosingBalanceDate = System.DateTime.Today;
 						// With no end date and no bookings, both dates fall back to today and
 						// nothing else is left to set.
 						return;
 					}
-					statement.ClosingBalanceDate = statementLines2[statementLines2.Count - 1].EntryDate;
+					statement.ClosingBalanceDate = statementLinesInRange[statementLinesInRange.Count - 1].EntryDate;
 				}
 				else
 				{
@@ -1796,7 +1796,7 @@ namespace DDBAC.Web.Scraper
 					int advanced = (int) bpdSegment ["SegmentParameters", "AdvancedTimespanBusdays"];
 					DateTime day = DateTime.Today;
 					DateTime advancedTimeLimit = day.Add (new TimeSpan (advanced, 0, 0, 0));
-					DateTime backDatatableTimeLimit = day.Add (new TimeSpan (backDatable, 0, 0, 0));
+					DateTime backDatableTimeLimit = day.Add (new TimeSpan (backDatable, 0, 0, 0));
 					TimeSpan timeSpan = executionDate.Subtract (day);
 					if (timeSpan.Days > advanced) 
 					{
@@ -1806,7 +1806,7 @@ namespace DDBAC.Web.Scraper
 					// accepted above.
 					if (timeSpan.Days < backDatable && executionDate.Date != BACSepaMessage.EMPTY_SEPA_DATE) 
 					{
-						throw new KeyValueException(HBCI_ERROR, "Execution date too far back, limit " + backDatatableTimeLimit.ToString ("dd.MM.yyyy") + "."); 
+						throw new KeyValueException(HBCI_ERROR, "Execution date too far back, limit " + backDatableTimeLimit.ToString ("dd.MM.yyyy") + "."); 
 					}
 				}
 			}
@@ -1924,14 +1924,14 @@ namespace DDBAC.Web.Scraper
 
 		internal struct TwoStepParameters
 		{
-			public AccountReference FirstAccount;
-			public AccountReference SecondAccount;
-			public string Name;
-			public string SecondName;
-			public decimal MaxAmount;
-			public string Unit;
-			public string SelectedMethod;
-			public List<string> SupportedMethods;
+			public AccountReference OrderingAccount;
+			public AccountReference RecipientAccount;
+			public string RecipientName;
+			public string RecipientName2;
+			public decimal Amount;
+			public string Currency;
+			public string TextKey;
+			public List<string> PurposeLines;
 		}
 	}
 }

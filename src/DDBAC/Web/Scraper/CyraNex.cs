@@ -187,8 +187,8 @@ namespace DDBAC.Web.Scraper
 				hiupd["BLA", "WaehrungsCode"] = hkkar["13", 1];
 				hiupd["BLA", "Datum"] = DateTime.Today;
 
-				// HIUPD goes to bpdSegments, not into the response like HKKAR.
-				bpdSegments.Add(hiupd);
+				// HIUPD goes to balanceSegments, not into the response like HKKAR.
+				balanceSegments.Add(hiupd);
 			}
 		}
 
