@@ -41,7 +41,7 @@ namespace DDBAC.Web.Scraper
 		private delegate string ContractKeySelector(JsonObject contract);
 
 		/// <summary>
-		/// Creates an instance of a clas
+		/// Creates an instance of a class
 		/// </summary>
 		public CyraNex()
 		{
@@ -70,17 +70,17 @@ namespace DDBAC.Web.Scraper
 			fields.Add(new SecretFormField("password", security.getParameter("8814")));
 
 			// POST credentials and hidden fields
-			JsonObject contract_objects = RequestJson(fields, node_login, null, "POST", @"https://www.garbevo.de/portal/unser-online-banking/onlinesparen/index_onlinesparen.jsp");
+			JsonObject login_jso = RequestJson(fields, node_login, null, "POST", @"https://www.garbevo.de/portal/unser-online-banking/onlinesparen/index_onlinesparen.jsp");
 
 			// Each known STATUS flag ends the login with its own user-facing message before the
 			// data pages are loaded.
-			if (contract_objects.GetBool(new string[] { "STATUS", "5100" }))
+			if (login_jso.GetBool(new string[] { "STATUS", "5100" }))
 				throw new KeyValueException("Der Benutzername ist nicht korrekt.", "Bitte überprüfen Sie Ihre Eingabe.");
 
-			if (contract_objects.GetBool(new string[] { "STATUS", "5120" }))
+			if (login_jso.GetBool(new string[] { "STATUS", "5120" }))
 				throw new KeyValueException("Der Benutzername ist nicht korrekt.", "Kontoverfügung einmalig gesperrt.");
 
-			if (contract_objects.GetBool(new string[] { "STATUS", "C001" }))
+			if (login_jso.GetBool(new string[] { "STATUS", "C001" }))
 				throw new KeyValueException("JSON request tampered", "Bitte rufen Sie unser Online-Sparen-Serviceteam an.");
 
 			// follow redirect
@@ -336,8 +336,6 @@ namespace DDBAC.Web.Scraper
 					unit["NachrichtTeil" + response_context, "Kredit-WaehrungsCode"] = "EUR";
 					unit["NachrichtTeil" + response_context, "Kredit-Datum"] = ToVirtualDate(DateTime.Now);
 
-					amount = Utilities.ParseDecimal(response_jso.GetText("KONTOSTAND"));
-
 					unit["NachrichtTeil" + response_context, "Credit-Saldo-Betrag"] = Math.Abs(amount.Value);
 					unit["NachrichtTeil" + response_context, "Credit-Saldo-WaehrungsCode"] = "EUR";
 					unit["NachrichtTeil" + response_context, "Credit-Saldo-D/C"] = (amount.Value >= 0) ? "C" : "D";
@@ -420,7 +418,6 @@ namespace DDBAC.Web.Scraper
 			decimal? balance_balance = Utilities.ParseDecimal(response_jso_accountstatement.GetText("SALDO"));
 			unit_multiple_account_statements_oneyear["17", "Saldo"] = balance_balance;
 
-			kto_balance = Utilities.ParseDecimal(response_jso_accountstatement.GetText("KONTOSTAND"));
 			unit_multiple_account_statements_oneyear["Kontostand", "Betrag"] = Math.Abs(kto_balance.Value);
 			unit_multiple_account_statements_oneyear["Kontostand", "WaehrungsCode"] = "EUR";
 			unit_multiple_account_statements_oneyear["Kontostand", "D/C"] = kto_balance.Value >= 0 ? "C" : "D";
@@ -433,7 +430,7 @@ namespace DDBAC.Web.Scraper
 		{
 			JsonObject response_jso = null;
 
-			HtmlWeb.PreRequestHandler handler_1 = delegate(BACHttpWebRequest request)
+			HtmlWeb.PreRequestHandler pre_request_handler = delegate(BACHttpWebRequest request)
 			{
 				request.Headers.Add("X-Requested-With", "XMLHttpRequest");
 				request.Accept = "application/json, text/javascript, */*";
@@ -441,7 +438,7 @@ namespace DDBAC.Web.Scraper
 				return true;
 			};
 
-			HtmlWeb.PostResponseHandler handler_2 = delegate(BACHttpWebRequest request, BACHttpWebResponse response, StringBuilder trace_buffer)
+			HtmlWeb.PostResponseHandler post_response_handler = delegate(BACHttpWebRequest request, BACHttpWebResponse response, StringBuilder trace_buffer)
 			{
 				// Any answer that is not JSON is rejected here, before the body is read. This
 				// stops an HTML error or login page from being parsed as data.
@@ -497,8 +494,8 @@ namespace DDBAC.Web.Scraper
 				// The handlers are attached only for this one request and removed in the finally
 				// block. Otherwise later Load or Post calls would also get JSON headers and the
 				// content-type check, even after an exception.
-				this.PreRequest += handler_1;
-				this.PostResponse += handler_2;
+				this.PreRequest += pre_request_handler;
+				this.PostResponse += post_response_handler;
 
 				if (method.Equals("GET"))
 				{
@@ -531,8 +528,8 @@ namespace DDBAC.Web.Scraper
 			}
 			finally
 			{
-				this.PreRequest -= handler_1;
-				this.PostResponse -= handler_2;
+				this.PreRequest -= pre_request_handler;
+				this.PostResponse -= post_response_handler;
 			}
 
 			ExploreJSONErrors(response_jso);
@@ -565,9 +562,7 @@ namespace DDBAC.Web.Scraper
 
 					string s = message.ToString();
 
-					if (s.Contains("Ab 6 Zahlen mit Kartennummer rechts"))
-						throw new KeyValueException("JSON request tampered", s);
-					else throw new KeyValueException("JSON request tampered", s);
+					throw new KeyValueException("JSON request tampered", s);
 				}
 				else throw new KeyValueException("JSON request tampered", "The bank requires further actions to log into the account, please log into the account on their website to complete the neccessary actions", r.ToString());
 			}
